@@ -10,6 +10,11 @@ namespace Melsano.Cylenor.CertTool
         public string Error { get; set; }
     }
 
+    enum PkAlgorithms
+    {
+        Rsa
+    }
+
     class RsaParameters
     {
         public byte[] Exponent { get; set; }
