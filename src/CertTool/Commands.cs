@@ -114,9 +114,12 @@ namespace Melsano.Cylenor.CertTool
                     {
                         Program.Logger.Error(e, "Error on add to store");
                     }
-
-                    var outbytes = Util.EncodeResult(new CommandResult { Done = false, Result = new AddBatchProgress { Imported = imported, Index = count++ } });
-                    Program.StdOut.Write(outbytes, 0, outbytes.Length);
+                    finally
+                    {
+                        // Also for a certificate skipped above, so that every index is its place in the batch
+                        var outbytes = Util.EncodeResult(new CommandResult { Done = false, Result = new AddBatchProgress { Imported = imported, Index = count++ } });
+                        Program.StdOut.Write(outbytes, 0, outbytes.Length);
+                    }
                 }
 
                 Program.Logger.Information("");
