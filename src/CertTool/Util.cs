@@ -14,7 +14,7 @@ namespace Melsano.Cylenor.CertTool
 
         public static byte[] EncodeResult(CommandResult result, bool plainText = false)
         {
-            var jsonString = System.Text.Json.JsonSerializer.Serialize(result, result.GetType(), jsonOptions);
+            var jsonString = JsonSerializer.Serialize(result, result.GetType(), jsonOptions);
             var jsonBytes = Encoding.UTF8.GetBytes(jsonString);
 
             if (!plainText)
@@ -29,7 +29,7 @@ namespace Melsano.Cylenor.CertTool
         {
             try
             {
-                return System.Text.Json.JsonSerializer.Deserialize<T>(Encoding.UTF8.GetString(Convert.FromBase64String(base64)), jsonOptions);
+                return JsonSerializer.Deserialize<T>(Encoding.UTF8.GetString(Convert.FromBase64String(base64)), jsonOptions);
             }
             catch (Exception e)
             {
@@ -72,20 +72,20 @@ namespace Melsano.Cylenor.CertTool
             thumbprintCandidate = null;
 
             // 40 chars long for the thumbprint and the regexp match
-            var LATEST_SUFFIX_LENGTH = 40;
+            var thumbprintLength = 40;
 
-            if (String.IsNullOrEmpty(keyId) || keyId.Length <= LATEST_SUFFIX_LENGTH)
+            if (String.IsNullOrEmpty(keyId) || keyId.Length <= thumbprintLength)
             {
                 return false;
             }
 
-            var Result = keyId.Substring(keyId.Length - LATEST_SUFFIX_LENGTH, LATEST_SUFFIX_LENGTH);
-            if (!Regex.IsMatch(Result, "^([0-9a-fA-F]+)$"))
+            var suffix = keyId.Substring(keyId.Length - thumbprintLength, thumbprintLength);
+            if (!Regex.IsMatch(suffix, "^([0-9a-fA-F]+)$"))
             {
                 return false;
             }
 
-            thumbprintCandidate = Result;
+            thumbprintCandidate = suffix;
             return true;
         }
     }
