@@ -70,7 +70,7 @@ namespace Melsano.Cylenor.CertTool
 
                 foreach (var item in certs)
                 {
-                    Program.Logger.Information($",");
+                    Program.Logger.Information(",");
                     var imported = false;
 
                     try
@@ -279,7 +279,7 @@ namespace Melsano.Cylenor.CertTool
 
         private static void removeCertificateByContent(string content, X509Store store)
         {
-            removeCertificateByContent(new X509Certificate2(System.Convert.FromBase64String(content)), store);
+            removeCertificateByContent(new X509Certificate2(Convert.FromBase64String(content)), store);
         }
 
         private static void removeCertificateByContent(X509Certificate2 xCert, X509Store store)
@@ -491,17 +491,17 @@ namespace Melsano.Cylenor.CertTool
         public static bool TryRead(X509Certificate2 cert, out KeyProvInfo info)
         {
             info = null;
-            uint ms = 0;
+            uint size = 0;
 
-            if (!CertGetCertificateContextProperty(cert.Handle, CERT_KEY_PROV_INFO_PROP_ID, IntPtr.Zero, ref ms) || ms == 0) return false;
+            if (!CertGetCertificateContextProperty(cert.Handle, CERT_KEY_PROV_INFO_PROP_ID, IntPtr.Zero, ref size) || size == 0) return false;
 
-            var pv = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)ms);
+            var pv = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)size);
 
             try
             {
-                if (!CertGetCertificateContextProperty(cert.Handle, CERT_KEY_PROV_INFO_PROP_ID, pv, ref ms)) return false;
+                if (!CertGetCertificateContextProperty(cert.Handle, CERT_KEY_PROV_INFO_PROP_ID, pv, ref size)) return false;
 
-                var kpi = (CRYPT_KEY_PROV_INFO)System.Runtime.InteropServices.Marshal.PtrToStructure(pv, typeof(CRYPT_KEY_PROV_INFO));
+                var kpi = System.Runtime.InteropServices.Marshal.PtrToStructure<CRYPT_KEY_PROV_INFO>(pv);
                 // dwProvType 0 marks a CNG-backed container; only CNG
                 // certificates are relevant to this KSP.
                 info = new KeyProvInfo { KeyName = kpi.pwszContainerName, ProviderName = kpi.pwszProvName, IsCng = kpi.dwProvType == 0 };
